@@ -37,7 +37,7 @@ namespace NsdWatchdog {
         /// The directory paths below are built by plain concatenation, so this value must end with
         /// a separator.
         /// </summary>
-        private static string BIN_DIRECTORY = Thread.GetDomain().BaseDirectory;
+        private static string BIN_DIRECTORY = Thread.GetDomain().BaseDirectory.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
         private static string ETC_DIRECTORY = BIN_DIRECTORY + @"..\etc\";
         private static string LOG_DIRECTORY = BIN_DIRECTORY + @"..\log\";
 
@@ -62,6 +62,10 @@ namespace NsdWatchdog {
             EVENT_ERR_HTTP,
             EVENT_ERR_START,
             EVENT_ERR_KILL
+        }
+
+        public NsdWatchdog() {
+            InitializeComponent();
         }
 
 
