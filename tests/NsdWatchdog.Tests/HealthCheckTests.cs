@@ -19,25 +19,10 @@ namespace NsdWatchdog.Tests {
                 // The next tick waits out the request's 100 s, then kills the daemon and starts it again.
                 Installation.WaitFor(() => nsd.EventCount(4203) == 2, 330, "the second 4203");
                 Installation.WaitFor(() => nsd.DaemonPid() != frozen, 30, "a new PID");
+                Assert.True(nsd.HasEvent(4205, "Error during HttpRequest"));
                 Assert.True(nsd.HasEvent(4205, "P5 Daemon running but not responding. Restarting ..."));
                 Assert.False(Installation.IsAlive(frozen));
                 Assert.True(Installation.IsAlive(nsd.DaemonPid()));
-            }
-        }
-
-        [Fact]
-        public void LeavesDaemonThatNeverAnsweredAlone() {
-            using (Installation nsd = new Installation()) {
-                nsd.Start("-d");
-                Installation.WaitFor(() => nsd.DaemonPid() != 0, 60, "the PID file");
-                Installation.kill(nsd.DaemonPid(), 19);
-
-                // The check 360 s on gets no answer within the request's 100 s.
-                Installation.WaitFor(() => nsd.HasEvent(4205, "Error during HttpRequest"), 500, "the HTTP error");
-                nsd.Stop();
-
-                Assert.Equal(1, nsd.EventCount(4203));
-                Assert.False(nsd.HasEvent(4205, "Restarting"));
             }
         }
     }

@@ -14,9 +14,8 @@ using Xunit;
 
 namespace NsdWatchdog.Tests {
     /// <summary>
-    /// An installation tree of its own in a temp folder (bin/ with NsdWatchdog.exe and nsd.exe,
-    /// config/lexxsrv.&lt;free port&gt;, etc/prelaunch.bat, log/), with the service run there under
-    /// mono-service as README's start does. Dispose stops the service and the daemon by PID.
+    /// An installation tree in a temp folder, with config/lexxsrv.&lt;a free port&gt;, and the service
+    /// run there as README's start does. Dispose stops the service and the daemon by PID.
     /// </summary>
     sealed class Installation : IDisposable {
         public readonly string Root;
@@ -57,8 +56,8 @@ namespace NsdWatchdog.Tests {
         }
 
         /// <summary>
-        /// Sends a signal straight from this process: a kill command would be a process of its own
-        /// that exits while the service lists the processes.
+        /// Signals from this process: a kill command is a process that may exit while the service
+        /// lists the processes.
         /// </summary>
         [DllImport("libc")]
         public static extern int kill(int pid, int signal);
@@ -69,15 +68,12 @@ namespace NsdWatchdog.Tests {
             Assert.True(service.WaitForExit(30000), "the service did not stop");
         }
 
-        /// <summary>Each event file's text, oldest first: "InstanceID: &lt;id&gt;", ..., the message.</summary>
         public string[] Events() {
             string dir = Path.Combine(Root, "events", "Application");
             if (!Directory.Exists(dir)) {
                 return new string[0];
             }
-            return Directory.GetFiles(dir, "*.log")
-                .OrderBy(f => int.Parse(Path.GetFileNameWithoutExtension(f)))
-                .Select(File.ReadAllText).ToArray();
+            return Directory.GetFiles(dir, "*.log").Select(File.ReadAllText).ToArray();
         }
 
         public bool HasEvent(int id, string text) {
@@ -88,7 +84,6 @@ namespace NsdWatchdog.Tests {
             return Events().Count(e => e.StartsWith("InstanceID: " + id + "\n"));
         }
 
-        /// <summary>The PID in log/lexxsrv.pid, or 0 while there is none.</summary>
         public int DaemonPid() {
             string file = Path.Combine(Root, "log", "lexxsrv.pid");
             int pid;
