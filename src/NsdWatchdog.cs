@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Net;
 
 namespace NsdWatchdog {
@@ -87,9 +88,9 @@ namespace NsdWatchdog {
             SetupEventLog();
 
             if (debugmode) {
-                WriteEventLog((int)Events.EVENT_STOP, "P5 watchdog started (debug)");
+                WriteEventLog((int)Events.EVENT_START, "P5 watchdog started (debug)");
             } else if (verbosemode) {
-                WriteEventLog((int)Events.EVENT_STOP, "P5 watchdog started (verbose)");
+                WriteEventLog((int)Events.EVENT_START, "P5 watchdog started (verbose)");
             }
 
             StartCheckTimer();
@@ -218,18 +219,17 @@ namespace NsdWatchdog {
         //Liefert die Process ID in lexxsrv.pid von nsd.exe
         private int getProcessIDofNsdEXE() {
             // lexxsrv.pid lesen und enstprechende nummer zureck geben
-            StreamReader sr;
             String output = "";
             // Stays 0 when the file is missing, empty or not a number, so no "nsd" process
             // matches.
             int pidnumber = 0;
             try {
-                sr = File.OpenText(LOG_DIRECTORY + LEXXSRV_PID);
-                if (sr.Peek() != -1) {  // peek() gibt den nächste Character aus dem Stream zurück
-                    output = sr.ReadLine();
-                    pidnumber = Convert.ToInt32(output);
+                using (StreamReader sr = File.OpenText(LOG_DIRECTORY + LEXXSRV_PID)) {
+                    if (sr.Peek() != -1) {  // peek() gibt den nächste Character aus dem Stream zurück
+                        output = sr.ReadLine();
+                        pidnumber = Convert.ToInt32(output);
+                    }
                 }
-                sr.Close();
             } catch (Exception) {
                 WriteEventLog((int)Events.EVENT_ERR_PID, "Could not find lexxsrv.pid to determine the processID of nsd.exe or lexxsrv.pid contains unexpected content");
             }
@@ -275,13 +275,14 @@ namespace NsdWatchdog {
             proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             proc.Start();
 
-            // Blocks with no timeout until the script exits.
-            proc.WaitForExit();
+            // Stdout is drained on another thread while stderr is read here, so a full pipe cannot
+            // block the script. Blocks with no timeout until the script exits.
+            Task<string> outputTask = proc.StandardOutput.ReadToEndAsync();
             string sError = proc.StandardError.ReadToEnd();
             proc.WaitForExit();
             WriteEventLog((int)Events.EVENT_DEBUG, "Prelaunchscript: StdError: " + sError);
 
-            string sOutput = proc.StandardOutput.ReadToEnd();
+            string sOutput = outputTask.Result;
             proc.WaitForExit();
             WriteEventLog((int)Events.EVENT_DEBUG, "Prelaunchscript: StdOut: " + sOutput);
         }
@@ -324,8 +325,8 @@ namespace NsdWatchdog {
                 foreach (FileInfo f in fi) {
                     foundfile = ", found:" + f.FullName;
                     String name = Path.GetFileNameWithoutExtension(f.FullName);
-                    // The first file named lexxsrv with any extension wins.
-                    if (name.Equals(PRESSTORE_NAME)) {
+                    // The first file named lexxsrv with any non-empty extension wins.
+                    if (name.Equals(PRESSTORE_NAME) && !f.Extension.Equals("")) {
                         foundfile += " (hit)";
                         port = f.Extension;
                         // Extension includes the dot: "lexxsrv.8000" yields "8000".

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace NsdWatchdog.Tests {
@@ -11,7 +12,7 @@ namespace NsdWatchdog.Tests {
                 Installation.WaitFor(() => nsd.EventCount(4203) == 1 && nsd.DaemonPid() != 0, 60, "4203 and the PID file");
                 nsd.Stop();
 
-                Assert.True(nsd.HasEvent(4202, "P5 watchdog started (verbose)"));
+                Assert.True(nsd.HasEvent(4201, "P5 watchdog started (verbose)"));
                 Assert.Equal(0, nsd.EventCount(4205));
             }
         }
@@ -30,12 +31,25 @@ namespace NsdWatchdog.Tests {
         [Fact]
         public void NoConfigFileLogsErrorAndFallsBackToPort8000() {
             using (Installation nsd = new Installation(configFile: false)) {
+                // A file named lexxsrv with no extension names no port.
+                File.WriteAllText(Path.Combine(nsd.Root, "config", "lexxsrv"), "");
                 nsd.Start("-d");
                 Installation.WaitFor(() => nsd.EventCount(4203) == 1 && nsd.DaemonPid() != 0, 60, "4203 and the PID file");
 
                 Assert.True(nsd.HasEvent(4242, "Error finding lexxsrv.[Port] file"));
                 string[] argv = File.ReadAllText("/proc/" + nsd.DaemonPid() + "/cmdline").Split('\0');
                 Assert.Equal(nsd.Bin + @"..\config\lexxsrv.8000", argv[2]);
+            }
+        }
+
+        [Fact]
+        public void PrelaunchScriptOutputBeyondThePipeBufferIsLoggedAndDaemonStarts() {
+            using (Installation nsd = new Installation()) {
+                File.WriteAllText(Path.Combine(nsd.Root, "etc", "prelaunch.bat"), "#!/bin/sh\nyes | head -n 40000\nyes | head -n 40000 >&2\n");
+                nsd.Start("-d");
+                Installation.WaitFor(() => nsd.EventCount(4203) == 1, 60, "4203");
+
+                Assert.Equal(2, nsd.Events().Count(e => e.Contains("Prelaunchscript: Std") && e.Split('y').Length > 40000));
             }
         }
 

@@ -10,7 +10,7 @@ namespace NsdWatchdog.Tests {
                 nsd.Start("-d");
                 Installation.WaitFor(() => nsd.EventCount(4203) == 1 && nsd.DaemonPid() != 0, 60, "4203 and the PID file");
 
-                Assert.True(nsd.HasEvent(4202, "P5 watchdog started (debug)"));
+                Assert.True(nsd.HasEvent(4201, "P5 watchdog started (debug)"));
                 Assert.True(nsd.HasEvent(4205, "Prelaunchscript: StdError: prelaunch: stderr line"));
                 Assert.True(nsd.HasEvent(4205, "Prelaunchscript: StdOut: prelaunch: stdout line"));
                 string[] argv = File.ReadAllText("/proc/" + nsd.DaemonPid() + "/cmdline").Split('\0');
