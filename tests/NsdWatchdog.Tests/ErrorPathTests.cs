@@ -49,7 +49,7 @@ namespace NsdWatchdog.Tests {
                 nsd.Start("-d");
                 Installation.WaitFor(() => nsd.EventCount(4203) == 1, 60, "4203");
 
-                Assert.Equal(2, nsd.Events().Count(e => e.Contains("Prelaunchscript: Std") && e.Split('y').Length > 40000));
+                Assert.Equal(2, nsd.Events().Count(e => e.Contains("Prelaunchscript: Std") && e.Length > 80000));
             }
         }
 
