@@ -134,10 +134,9 @@ namespace NsdWatchdog {
         }
 
         public void StartCheckTimer() {
-            TimerCallback cb = new TimerCallback(PerformChecks);
             // A zero due time runs the first check immediately, then every check_intervall seconds
             // on a thread-pool thread.
-            checkTimer = new Timer(cb, null, new TimeSpan(), new TimeSpan(0, 0, check_intervall));
+            checkTimer = new Timer(PerformChecks, null, new TimeSpan(), new TimeSpan(0, 0, check_intervall));
         }
 
         private void PerformChecks(Object state) {
@@ -219,15 +218,13 @@ namespace NsdWatchdog {
         //Liefert die Process ID in lexxsrv.pid von nsd.exe
         private int getProcessIDofNsdEXE() {
             // lexxsrv.pid lesen und enstprechende nummer zureck geben
-            String output = "";
             // Stays 0 when the file is missing, empty or not a number, so no "nsd" process
             // matches.
             int pidnumber = 0;
             try {
                 using (StreamReader sr = File.OpenText(LOG_DIRECTORY + LEXXSRV_PID)) {
                     if (sr.Peek() != -1) {  // peek() gibt den nächste Character aus dem Stream zurück
-                        output = sr.ReadLine();
-                        pidnumber = Convert.ToInt32(output);
+                        pidnumber = Convert.ToInt32(sr.ReadLine());
                     }
                 }
             } catch (Exception) {
@@ -254,8 +251,7 @@ namespace NsdWatchdog {
                 psProcess.StartInfo.Arguments = arguments;
                 psProcess.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 try {
-                    bool startok = psProcess.Start();
-                    if (startok) {
+                    if (psProcess.Start()) {
                         WriteEventLog((int)Events.EVENT_STARTPS, "P5 deamon started");
                     }
                 } catch (SystemException e) {
@@ -328,9 +324,8 @@ namespace NsdWatchdog {
                     // The first file named lexxsrv with any non-empty extension wins.
                     if (name.Equals(PRESSTORE_NAME) && !f.Extension.Equals("")) {
                         foundfile += " (hit)";
-                        port = f.Extension;
                         // Extension includes the dot: "lexxsrv.8000" yields "8000".
-                        port = port.Substring(1);
+                        port = f.Extension.Substring(1);
                         gotcha = true;
                         break;
                     }
